@@ -44,14 +44,14 @@ public class MiningReachPerk : PerkPlugin
         FormatHud = v =>
         {
             var lv = Mathf.RoundToInt(v);
-            // Each level adds one block on each side: level 0 gives 1, level 3 gives 7.
-            return $"{1 + 2 * lv}";
+            // Each level adds one block on each side: level 0 gives BaseWidth, level 3 gives BaseWidth + 6.
+            return $"{BaseWidth.Value + 2 * lv}";
         },
         FormatChoice = c =>
         {
             var lv = Mathf.RoundToInt(c.baseValue);
             var lv2 = Mathf.RoundToInt(c.resultValue);
-            return $"{1 + 2 * lv} -> {1 + 2 * lv2} " + Text.Pick("blocs de large", "blocks wide");
+            return $"{BaseWidth.Value + 2 * lv} -> {BaseWidth.Value + 2 * lv2} " + Text.Pick("blocs de large", "blocks wide");
         }
     };
 
