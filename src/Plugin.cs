@@ -208,9 +208,9 @@ internal static class PerkHudPatch
         }
 
         if (show)
-            _line!.Set(PerkIcons.Get(def.MinRarity), def.FormatHud(value));
+            _line.Set(PerkIcons.Get(def.MinRarity), def.FormatHud(value));
         // Also hides an existing line when the perk is disabled or back at its base value.
-        _line!.SetVisible(show);
+        _line.SetVisible(show);
     }
 }
 
