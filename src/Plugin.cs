@@ -171,7 +171,7 @@ internal static class PerkHudPatch
     /// line.
     /// </summary>
     private static StatLineUI? _line;
-    private static int _hud;
+    private static int _hudId;
 
     private static void Postfix(PlayerStatsHUD __instance) =>
         EVRIVIKCommon.Safe.Run($"Perk {PerkPlugin.Definition.Name.Fr} stats", () => Refresh(__instance));
@@ -195,7 +195,7 @@ internal static class PerkHudPatch
         var show = PerkPlugin.Enabled.Value && PerkPlugin.ShowInHud.Value &&
                    value > def.BaseValue + 0.0001f;
         var hudId = hud.GetInstanceID();
-        if (_line == null || _hud != hudId)
+        if (_line == null || _hudId != hudId)
         {
             // The line is never created while hidden, so an untaken perk adds no empty row.
             if (!show) return; // pas créée tant que la perk n'est pas prise
@@ -204,7 +204,7 @@ internal static class PerkHudPatch
             // The suffix is the perk's numeric type, so each perk plugin gets a distinct object
             // name.
             _line.name = $"PlayerStat_EVRIVIK_{(int)def.Type}";
-            _hud = hudId;
+            _hudId = hudId;
         }
 
         if (show)
@@ -224,9 +224,9 @@ internal static class PerkRegisterPatch
     private static void Postfix(TemporaryUpgradeManager __instance) =>
         EVRIVIKCommon.Safe.Run($"Perk {PerkPlugin.Definition.Name.Fr} ajout", () => Register(__instance));
 
-    private static void Register(TemporaryUpgradeManager __instance)
+    private static void Register(TemporaryUpgradeManager manager)
     {
-        var list = __instance._temporaryScalings;
+        var list = manager._temporaryScalings;
         // Awake can run again on the same list; this scan keeps the perk from being added twice.
         for (var i = 0; i < list.Count; i++)
             if (list[i].upgradeType == PerkPlugin.Definition.Type)

@@ -50,8 +50,8 @@ public class MiningReachPerk : PerkPlugin
         FormatChoice = c =>
         {
             var lv = Mathf.RoundToInt(c.baseValue);
-            var lv2 = Mathf.RoundToInt(c.resultValue);
-            return $"{BaseWidth.Value + 2 * lv} -> {BaseWidth.Value + 2 * lv2} " + Text.Pick("blocs de large", "blocks wide");
+            var nextLv = Mathf.RoundToInt(c.resultValue);
+            return $"{BaseWidth.Value + 2 * lv} -> {BaseWidth.Value + 2 * nextLv} " + Text.Pick("blocs de large", "blocks wide");
         }
     };
 
